@@ -16,15 +16,18 @@ namespace http_get.Tests
         readonly HttpListener listener = new HttpListener();
         readonly String sFolder = Directory.CreateTempSubdirectory("http-get").FullName;
         readonly String sUrl;
+        // where a download of sUrl lands in sFolder
+        String sFile => Path.Combine(sFolder, "data.bin");
         Action<HttpListenerResponse, int> Handler;
 
         public ProgramTests()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            sUrl = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/data.bin";
+            String sHost = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            listener.Prefixes.Add("http://" + sUrl.Replace("data.bin", ""));
+            sUrl = sHost + "data.bin";
+            listener.Prefixes.Add("http://" + sHost);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
@@ -99,7 +102,7 @@ namespace http_get.Tests
             Handler = (response, request) => Send(response, body, serverTime);
             var (exitCode, output) = Run("/", "http://" + sUrl, sFolder);
             Assert.Equal(2, exitCode);
-            Assert.Equal(body, File.ReadAllBytes(Path.Combine(sFolder, "data.bin")));
+            Assert.Equal(body, File.ReadAllBytes(sFile));
             Assert.Contains("data.bin New", output);
             Assert.Contains("[####################] 200000 bytes", output);
         }
@@ -112,13 +115,14 @@ namespace http_get.Tests
             var (exitCode, output) = Run(sFolder, sUrl);
             Assert.Equal(2, exitCode);
             Assert.Contains("Source: http://" + sUrl, output);
-            Assert.Equal(body, File.ReadAllBytes(Path.Combine(sFolder, "data.bin")));
+            Assert.Equal(body, File.ReadAllBytes(sFile));
         }
 
         [Fact]
         public void SkipsUpToDateCopyUntilServerIsNewer()
         {
-            Byte[] body = Bytes(1000, 3);
+            Byte[] first = Bytes(1000, 3);
+            Byte[] body = first;
             DateTime lastModified = serverTime;
             Handler = (response, request) => Send(response, body, lastModified);
             Assert.Equal(2, Run(sFolder, sUrl).Item1);
@@ -127,12 +131,12 @@ namespace http_get.Tests
             var (exitCode, output) = Run(sFolder, sUrl);
             Assert.Equal(1, exitCode);
             Assert.Contains("Local Version already up to date", output);
-            Assert.Equal(Bytes(1000, 3), File.ReadAllBytes(Path.Combine(sFolder, "data.bin")));
+            Assert.Equal(first, File.ReadAllBytes(sFile));
 
             // later than the local copy, which is stamped no later than now
             lastModified = DateTime.UtcNow.AddDays(1);
             Assert.Equal(2, Run(sFolder, sUrl).Item1);
-            Assert.Equal(body, File.ReadAllBytes(Path.Combine(sFolder, "data.bin")));
+            Assert.Equal(body, File.ReadAllBytes(sFile));
         }
 
         [Fact]
@@ -146,7 +150,7 @@ namespace http_get.Tests
             var (exitCode, output) = Run(sFolder, sUrl);
             Assert.Equal(1, exitCode);
             Assert.Contains("zero file size on server", output);
-            Assert.False(File.Exists(Path.Combine(sFolder, "data.bin")));
+            Assert.False(File.Exists(sFile));
         }
 
         [Fact]
