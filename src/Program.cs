@@ -35,11 +35,13 @@ namespace http_get
 
             String filename; //extract file name from end of url
             String sSourceURL = args[0];
+            // The file name ends where a query string begins.
+            String sUrlPath = sSourceURL.Split('?')[0];
             // If there is no '/', the index is -1 and the whole argument becomes the file name.
-            int i = sSourceURL.LastIndexOf('/');
-            filename = sSourceURL.Substring(i + 1);
-            // "http" also matches "https", so only URLs with no scheme get one added.
-            if (!sSourceURL.StartsWith("http", StringComparison.CurrentCultureIgnoreCase))
+            int i = sUrlPath.LastIndexOf('/');
+            filename = sUrlPath.Substring(i + 1);
+            // Only URLs with no http:// or https:// scheme get one added.
+            if (!sSourceURL.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) && !sSourceURL.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
             {
                 sSourceURL = "http://" + sSourceURL; //add http to omitted prtocol in url
             }
@@ -69,6 +71,11 @@ namespace http_get
             catch (Exception e)
             {
                 Console.Write("Error parsing file: " + e.Message);
+                return 0;
+            }
+            if (filename.Length == 0)
+            { //url ends with '/' so names no file
+                Console.WriteLine("no file name in url");
                 return 0;
             }
   

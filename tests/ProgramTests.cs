@@ -112,9 +112,10 @@ namespace http_get.Tests
         {
             Byte[] body = Bytes(1000, 2);
             Handler = (response, request) => Send(response, body, serverTime);
-            var (exitCode, output) = Run(sFolder, sUrl);
+            // the query string is no part of the file name
+            var (exitCode, output) = Run(sFolder, sUrl + "?v=2");
             Assert.Equal(2, exitCode);
-            Assert.Contains("Source: http://" + sUrl, output);
+            Assert.Contains("Source: http://" + sUrl + "?v=2", output);
             Assert.Equal(body, File.ReadAllBytes(sFile));
         }
 
@@ -164,6 +165,10 @@ namespace http_get.Tests
             (exitCode, output) = Run(sFolder, "http://");
             Assert.Equal(0, exitCode);
             Assert.StartsWith("Error parsing file: ", output);
+
+            (exitCode, output) = Run(sFolder, sUrl + "/");
+            Assert.Equal(0, exitCode);
+            Assert.Contains("no file name in url", output);
         }
 
         [Fact]
