@@ -137,9 +137,7 @@ namespace http_get
                             streamToWriteTo.Write(buffer, 0, bytesRead);
                             totalBytesRead += bytesRead;
 
-                            double dIndex = totalBytesRead;
-                            double dTotal = serverFileSize;
-                            double dProgressPercentage = (dIndex / dTotal);
+                            double dProgressPercentage = (double)totalBytesRead / serverFileSize;
                             // The bar is 20 characters wide, so each # is 5%. For example, 40960
                             // of 81920 bytes gives 0.5 * 20 = 10 hashes, and the title shows 50%.
                             int iProgressPercentage = (int)(dProgressPercentage * 20.0);
